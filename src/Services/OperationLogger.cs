@@ -7,10 +7,10 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.Core.Storage;
-using BRAVANIA.Plugin.SDK.Logging;
-using BRAVANIA.Plugin.SDK.Registration;
+using SDM.Core.Abstractions;
+using SDM.Core.Storage;
+using SDM.Plugin.SDK.Logging;
+using SDM.Plugin.SDK.Registration;
 
 namespace Plugin.Platform.Logger.Services
 {

@@ -54,26 +54,12 @@ public static class SystemLogLineParser
 
         // 来源字段若为结构化事件，取出其解析结果。
         string? details = null;
-        // When the source holds a structured event, its parsed text goes into Details and Source
-        // keeps the raw text.
+        // When the source holds a structured event, its code goes into EventCode and Message keeps
+        // the raw text.
         if (SDM.Plugin.SDK.Logging.LogEvent.TryParse(source, out var parsed, out _))
             details = parsed;
 
-        // The parsed level is passed as Category, which is the record's second position.
+        // Positionally: source becomes the record's Message, and the text after it its Exception.
         return new ParsedSystemLogLine(timestamp, level, module, source, message, details);
     }
 }
-
-/// <summary>解析后的系统日志行。</summary>
-/// <param name="Timestamp">时间戳。</param>
-/// <param name="Category">日志类别。</param>
-/// <param name="Source">日志来源。</param>
-/// <param name="Details">结构化详情。</param>
-public sealed record ParsedSystemLogLine(
-    DateTime Timestamp,
-    string Category,
-    string Module,
-    string Source,
-    string Message,
-    string? Details = null,
-    string? EventKey = null);

@@ -1,7 +1,7 @@
 using Prism.Events;
 using Prism.Navigation.Regions;
-using BRAVANIA.Plugin.SDK.Registration;
-using BRAVANIA.UI.Foundation.Mvvm;
+using SDM.Plugin.SDK.Registration;
+using SDM.UI.Foundation.Mvvm;
 using System.Globalization;
 
 namespace Plugin.Platform.Logger.Wpf.ViewModels;

@@ -1,9 +1,9 @@
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.Plugin.SDK.Logging;
+using SDM.Core.Abstractions;
+using SDM.Plugin.SDK.Logging;
 using Plugin.Platform.Logger.Services;
 using Prism.Events;
-using BRAVANIA.UI.Foundation.Localization;
-using BRAVANIA.UI.Foundation.Mvvm;
+using SDM.UI.Foundation.Localization;
+using SDM.UI.Foundation.Mvvm;
 using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;

@@ -7,8 +7,8 @@ using Syncfusion.UI.Xaml.Grid.Converter;
 using Syncfusion.XlsIO;
 
 using Microsoft.Win32;
-using BRAVANIA.UI.Foundation;
-using BRAVANIA.UI.Foundation.Localization;
+using SDM.UI.Foundation;
+using SDM.UI.Foundation.Localization;
 
 namespace Plugin.Platform.Logger.Wpf.Views;
 
