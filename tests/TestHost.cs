@@ -50,6 +50,7 @@ public sealed class TestHost : IDisposable
             // WPF does not load off Windows: only the view registration, which runs last, fails.
         }
         module.OnInitialized(Container);
+        Localization.RegisterResourceProviders("Tests", typeof(TestHost).Assembly);
     }
 
     public string Root { get; }
@@ -69,6 +70,17 @@ public sealed class TestHost : IDisposable
     {
         var directory = Paths.GetLogsPath("System");
         return string.Join("\n", Directory.GetFiles(directory, "sdm_*.log").Select(File.ReadAllText));
+    }
+
+    /// <summary>Waits for work the view models start without awaiting it.</summary>
+    public static void Eventually(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "condition not met in time");
+            Thread.Sleep(20);
+        }
     }
 
     public void Dispose()
