@@ -36,7 +36,7 @@ namespace Syncfusion.UI.Xaml.Grid
             set
             {
                 _mappingName = value;
-                Binding ??= new Binding(value);
+                Binding ??= new Binding(value) { Mode = BindingMode.OneWay };
             }
         }
 
