@@ -133,9 +133,10 @@ public class OperationLogTests
         logger.Log(new OperationLogEntry { Timestamp = Day.AddDays(-1), Category = "Early", Action = "Outside" });
         var vm = host.Get<OperationLogViewModel>();
         Assert.False(vm.HasNoRecords);
+        void Loaded(Func<bool> condition) => TestHost.Eventually(() => condition() && vm.RefreshCommand.CanExecute(null));
 
         vm.ApplyDateRange(Day.AddHours(12), Day.AddHours(1));
-        TestHost.Eventually(() => vm.Logs.Count == 3);
+        Loaded(() => vm.Logs.Count == 3);
 
         Assert.Equal(new[] { ("SignIn", "plain text"), ("Door.Opened", ""), ("保存配方 R7（op）", "") },
             vm.Logs.Select(l => (l.DisplayAction, l.DisplayDetail)));
@@ -144,10 +145,10 @@ public class OperationLogTests
         vm.SelectLast7DaysCommand.Execute(null);
         Assert.True(vm.IsLast7DaysRange);
         Assert.False(vm.IsTodayRange);
-        TestHost.Eventually(() => vm.Logs.Count == 4);
+        Loaded(() => vm.Logs.Count == 4);
 
         vm.ClearCommand.Execute(null);
-        TestHost.Eventually(() => vm.HasNoRecords);
+        Loaded(() => vm.HasNoRecords);
         Assert.Empty(logger.GetLogs());
         Assert.Equal($"共 0 条  |  {DateTime.Today.AddDays(-7):yyyy-MM-dd} ~ {DateTime.Today:yyyy-MM-dd}", vm.SummaryText);
     }
