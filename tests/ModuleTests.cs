@@ -1,8 +1,4 @@
-using Prism.Events;
 using SDM.Core.Abstractions;
-using SDM.Process.Abstractions;
-using SDM.Process.Events;
-using SDM.Process.Models;
 using SDM.Plugin.SDK;
 using SDM.Plugin.SDK.Logging;
 using SDM.Plugin.SDK.Navigation;
@@ -45,30 +41,19 @@ public class ModuleTests
     public async Task RuntimeParticipant_AttachesTheRecorderOnStart_AndDetachesOnStop()
     {
         using var host = new TestHost();
-        var participant = host.Get<ISdmRuntimeParticipant>();
-        string[] Curves() => Directory.Exists(host.Paths.GetHistoryPath("curves"))
-            ? Directory.GetFiles(host.Paths.GetHistoryPath("curves"), "*.csv", SearchOption.AllDirectories) : Array.Empty<string>();
-        void Run()
-        {
-            var id = Guid.NewGuid();
-            host.Processes.SetExecution("PM1", new ProcessExecutionInfo(id, "R", DateTime.Now));
-            host.Events.GetEvent<PubSubEvent<ProcessStatusChangedEvent>>().Publish(new ProcessStatusChangedEvent("PM1", id, ProcessStatus.Running));
-            host.Events.GetEvent<PubSubEvent<ProcessCompletedEvent>>().Publish(new ProcessCompletedEvent("PM1", id, new ProcessResult(true)));
-        }
+        void Run() => ProcessCurveTests.Complete(host, "PM1", ProcessCurveTests.Start(host, "PM1"));
 
         Run();
-        Assert.Empty(Curves());
+        Assert.Empty(ProcessCurveTests.CurveFiles(host));
 
-        await participant.InitializeAsync(default);
-        await participant.StartAsync(default);
-        await participant.OnApplicationReadyAsync(default);
+        ProcessCurveTests.StartRuntime(host);
         Run();
-        Assert.Single(Curves());
+        Assert.Single(ProcessCurveTests.CurveFiles(host));
         Assert.Contains("工艺曲线录制器已订阅制程事件", host.SystemLogText());
 
-        await participant.StopAsync(default);
+        await host.Get<ISdmRuntimeParticipant>().StopAsync(default);
         Run();
-        Assert.Single(Curves());
+        Assert.Single(ProcessCurveTests.CurveFiles(host));
     }
 
     private static (string Expired, string Current) SeedExpiredAndCurrent(string folder, string expiredName, string currentName)

@@ -11,19 +11,25 @@ namespace Plugin.Platform.Logger.Tests;
 
 public class ProcessCurveTests
 {
-    private static TestHost StartedHost()
+    /// <summary>Starts the runtime participant as the host does.</summary>
+    internal static void StartRuntime(TestHost host)
     {
-        var host = new TestHost();
         var participant = host.Get<ISdmRuntimeParticipant>();
         participant.InitializeAsync(default).Wait();
         participant.StartAsync(default).Wait();
         participant.OnApplicationReadyAsync(default).Wait();
+    }
+
+    private static TestHost StartedHost()
+    {
+        var host = new TestHost();
+        StartRuntime(host);
         return host;
     }
 
     private static void Publish<T>(TestHost host, T payload) => host.Events.GetEvent<PubSubEvent<T>>().Publish(payload);
 
-    private static Guid Start(TestHost host, string chamber, DateTime? startTime = null, bool confirmed = true)
+    internal static Guid Start(TestHost host, string chamber, DateTime? startTime = null, bool confirmed = true)
     {
         var id = Guid.NewGuid();
         host.Processes.SetExecution(chamber, new ProcessExecutionInfo(confirmed ? id : Guid.NewGuid(), "Etch-" + chamber, startTime ?? DateTime.Now));
@@ -41,12 +47,12 @@ public class ProcessCurveTests
         Publish(host, new ProcessStepStartedEvent(chamber, id, new ProcessStepInfo(index, step)));
     }
 
-    private static void Complete(TestHost host, string chamber, Guid id, bool success = true, string? error = null)
+    internal static void Complete(TestHost host, string chamber, Guid id, bool success = true, string? error = null)
         => Publish(host, new ProcessCompletedEvent(chamber, id, new ProcessResult(success, error)));
 
     private static string CurveFolder(TestHost host) => host.Paths.GetHistoryPath("curves");
 
-    private static string[] CurveFiles(TestHost host)
+    internal static string[] CurveFiles(TestHost host)
         => Directory.Exists(CurveFolder(host)) ? Directory.GetFiles(CurveFolder(host), "process_*.csv", SearchOption.AllDirectories) : Array.Empty<string>();
 
     private static string CurveOf(TestHost host, Guid id)
