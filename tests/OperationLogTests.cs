@@ -129,14 +129,16 @@ public class OperationLogTests
         var logger = host.Get<IOperationLogger>();
         logger.Log(new OperationLogEntry { Timestamp = Day.AddHours(9), Category = "Recipe", Action = "Recipe.Saved", Detail = "name=R7;user=op" });
         logger.Log(new OperationLogEntry { Timestamp = Day.AddHours(10), Category = "Recipe", Action = "Door.Opened", Detail = "side=left" });
-        logger.Log(new OperationLogEntry { Timestamp = Day.AddHours(11), Category = "Login", Action = "SignIn", Detail = "plain text" });
+        logger.Log(new OperationLogEntry { Timestamp = Day.AddDays(1).AddMilliseconds(-1), Category = "Login", Action = "SignIn", Detail = "plain text" });
         logger.Log(new OperationLogEntry { Timestamp = Day.AddDays(-1), Category = "Early", Action = "Outside" });
+        logger.Log(new OperationLogEntry { Timestamp = Day.AddDays(1), Category = "Late", Action = "NextMidnight" });
         var vm = host.Get<OperationLogViewModel>();
         Assert.False(vm.HasNoRecords);
         void Loaded(Func<bool> condition) => TestHost.Eventually(() => condition() && vm.RefreshCommand.CanExecute(null));
 
         vm.ApplyDateRange(Day.AddHours(12), Day.AddHours(1));
-        Loaded(() => vm.Logs.Count == 3);
+        Loaded(() => vm.Logs.Count >= 3);
+        Assert.DoesNotContain(vm.Logs, l => l.Action == "NextMidnight");
 
         Assert.Equal(new[] { ("SignIn", "plain text"), ("Door.Opened", ""), ("保存配方 R7（op）", "") },
             vm.Logs.Select(l => (l.DisplayAction, l.DisplayDetail)));
@@ -145,7 +147,7 @@ public class OperationLogTests
         vm.SelectLast7DaysCommand.Execute(null);
         Assert.True(vm.IsLast7DaysRange);
         Assert.False(vm.IsTodayRange);
-        Loaded(() => vm.Logs.Count == 4);
+        Loaded(() => vm.Logs.Count == 5);
 
         vm.ClearCommand.Execute(null);
         Loaded(() => vm.HasNoRecords);

@@ -175,9 +175,10 @@ public sealed class OperationLogViewModel : ObservableObject, IDisposable
         try
         {
             var from = FromDate.Date;
-            // Upper bound is exclusive midnight after ToDate, so the whole end day is included;
-            // e.g. To=2024-01-05 15:00 queries up to 2024-01-06 00:00.
-            var to   = ToDate.Date.AddDays(1);
+            // GetLogs' upper bound is inclusive and times are stored to the millisecond, so the last
+            // millisecond of ToDate includes the whole end day and nothing of the next;
+            // e.g. To=2024-01-05 15:00 queries up to 2024-01-05 23:59:59.999.
+            var to   = ToDate.Date.AddDays(1).AddMilliseconds(-1);
 
             var items = await Task.Run(() =>
             {
