@@ -133,6 +133,12 @@ public class ProcessCurveTests
         Complete(host, "PM2", next);
         Assert.Equal(2, CurveFiles(host).Length);
         Assert.Contains("#Meta:RunNumber=2", CurveOf(host, next));
+
+        host.Processes.SetExecution("PM2", null);
+        Publish(host, new ProcessStatusChangedEvent("PM2", next, ProcessStatus.Running));
+        var afterLateSnapshot = Start(host, "PM1");
+        Complete(host, "PM1", afterLateSnapshot);
+        Assert.Equal(3, CurveFiles(host).Length);
     }
 
     [Fact]

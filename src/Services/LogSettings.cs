@@ -14,7 +14,7 @@ namespace Plugin.Platform.Logger.Services
             // Each folder value that equals an old built-in default, ignoring case, is cleared so
             // the current platform default is used instead.
             LogRootDirectory = NormalizeDirectory(LogRootDirectory, "Log", "Logs");
-            SystemDirectory = NormalizeDirectory(SystemDirectory, @"Log\System", "Logs/System");
+            SystemDirectory = NormalizeDirectory(SystemDirectory, @"Log\System", "Log/System", "Logs/System");
             OperationDirectory = NormalizeDirectory(OperationDirectory, @"Log\Operation", "Log/Operation");
             ProcessCurveDirectory = NormalizeDirectory(ProcessCurveDirectory, @"Log\ProcessCurve", "Log/ProcessCurve");
         }

@@ -224,7 +224,8 @@ public sealed class ProcessCurveRecorder : IDisposable
             }
             // The execution is selected before the writer or disk checks. A run that fails to open
             // a file therefore still blocks other runs until it completes.
-            if (_selectedExecutionId == Guid.Empty)
+            var selectedNow = _selectedExecutionId == Guid.Empty;
+            if (selectedNow)
             {
                 _selectedExecutionId = executionId;
                 _selectedChamberKey = chamberKey;
@@ -241,10 +242,13 @@ public sealed class ProcessCurveRecorder : IDisposable
             {
                 var executionInfo = ResolveProcess()?.GetExecution(chamberKey);
                 // The process system's current execution for the chamber must match the event. A
-                // stale snapshot is rejected and recorded, so its later events are ignored.
+                // stale snapshot is not recorded. If it has just taken the selection, for example a
+                // late snapshot of a run whose completion was already handled, the selection is
+                // released and the run is not kept as rejected, since no completion may clear it.
                 if (executionInfo is null || executionInfo.ExecutionId != executionId)
                 {
-                    _rejectedExecutionIds.Add(executionId);
+                    if (selectedNow) ClearSelectedExecution();
+                    else _rejectedExecutionIds.Add(executionId);
                     _logger.Warn(
                         $"[ProcessCurve] 事件身份无法解析为精确制程执行，本次曲线拒录: " +
                         $"chamber={chamberKey}, execution={executionId}");
@@ -410,8 +414,8 @@ public sealed class ProcessCurveRecorder : IDisposable
             {
                 var v = snapshot.Value.Value;
                 if (v is double d) return d;
-                if (v is IConvertible c) return c.ToDouble(null);
-                if (double.TryParse(v.ToString(), out var parsed)) return parsed;
+                if (v is IConvertible c) return c.ToDouble(CultureInfo.InvariantCulture);
+                if (double.TryParse(v.ToString(), CultureInfo.InvariantCulture, out var parsed)) return parsed;
             }
         }
         catch { }
@@ -462,7 +466,7 @@ public sealed class ProcessCurveRecorder : IDisposable
         var duration = endTimeVal - _startTime;
         _writer.WriteLine($"#End:EndTime={endTimeVal:O}");
         _writer.WriteLine($"#End:Success={success}");
-        _writer.WriteLine($"#End:TotalDurationSec={duration.TotalSeconds:F3}");
+        _writer.WriteLine($"#End:TotalDurationSec={duration.TotalSeconds.ToString("F3", CultureInfo.InvariantCulture)}");
         _writer.WriteLine($"#End:SampleCount={_sampleCount}");
         if (!string.IsNullOrEmpty(errorMessage))
             _writer.WriteLine($"#End:ErrorMessage={errorMessage}");
@@ -495,9 +499,9 @@ public sealed class ProcessCurveRecorder : IDisposable
         if (val is double d) return d;
         if (val is IConvertible c)
         {
-            try { return c.ToDouble(null); } catch { }
+            try { return c.ToDouble(CultureInfo.InvariantCulture); } catch { }
         }
-        if (double.TryParse(val.ToString(), out var parsed)) return parsed;
+        if (double.TryParse(val.ToString(), CultureInfo.InvariantCulture, out var parsed)) return parsed;
         return null;
     }
 

@@ -13,8 +13,9 @@ public sealed class ProcessRunSummary
         get
         {
             // Dashes are removed before cutting, so a standard Guid string gives the same 8 hex
-            // digits as the file name. Ids shorter than 8 characters are returned unchanged.
-            if (ExecutionId.Length >= 8)
+            // digits as the file name. Ids with fewer than 8 characters once dashes are removed
+            // are returned unchanged.
+            if (ExecutionId.Replace("-", "").Length >= 8)
                 return ExecutionId.Replace("-", "")[..8];
             return ExecutionId;
         }
