@@ -412,10 +412,7 @@ public sealed class ProcessCurveRecorder : IDisposable
                 snapshot.Value.Quality != SDM.Variable.Models.VarQuality.Offline &&
                 snapshot.Value.Value is not null)
             {
-                var v = snapshot.Value.Value;
-                if (v is double d) return d;
-                if (v is IConvertible c) return c.ToDouble(CultureInfo.InvariantCulture);
-                if (double.TryParse(v.ToString(), CultureInfo.InvariantCulture, out var parsed)) return parsed;
+                return ConvertToDouble(snapshot.Value.Value);
             }
         }
         catch { }

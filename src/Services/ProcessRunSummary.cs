@@ -15,8 +15,9 @@ public sealed class ProcessRunSummary
             // Dashes are removed before cutting, so a standard Guid string gives the same 8 hex
             // digits as the file name. Ids with fewer than 8 characters once dashes are removed
             // are returned unchanged.
-            if (ExecutionId.Replace("-", "").Length >= 8)
-                return ExecutionId.Replace("-", "")[..8];
+            var compact = ExecutionId.Replace("-", "");
+            if (compact.Length >= 8)
+                return compact[..8];
             return ExecutionId;
         }
     }
