@@ -327,11 +327,11 @@ namespace Plugin.Platform.Logger.Services
                     using var reader = new StreamReader(file, Encoding.UTF8);
                     for (int i = 0; i < 10; i++)
                     {
-                        var firstLine = reader.ReadLine();
-                        if (firstLine == null) break;
+                        var line = reader.ReadLine();
+                        if (line == null) break;
                         // Only the first ten lines are checked, so the ExecutionId meta line must
                         // appear early in the file.
-                        if (firstLine.StartsWith("#Meta:ExecutionId=") && firstLine.Contains(executionId, StringComparison.OrdinalIgnoreCase))
+                        if (line.StartsWith("#Meta:ExecutionId=") && line.Contains(executionId, StringComparison.OrdinalIgnoreCase))
                             return file;
                     }
                 }

@@ -53,13 +53,13 @@ public static class SystemLogLineParser
         }
 
         // 来源字段若为结构化事件，取出其解析结果。
-        string? details = null;
+        string? eventCode = null;
         // When the source holds a structured event, its code goes into EventCode and Message keeps
         // the raw text.
-        if (SDM.Plugin.SDK.Logging.LogEvent.TryParse(source, out var parsed, out _))
-            details = parsed;
+        if (SDM.Plugin.SDK.Logging.LogEvent.TryParse(source, out var code, out _))
+            eventCode = code;
 
         // Positionally: source becomes the record's Message, and the text after it its Exception.
-        return new ParsedSystemLogLine(timestamp, level, module, source, message, details);
+        return new ParsedSystemLogLine(timestamp, level, module, source, message, eventCode);
     }
 }
