@@ -189,7 +189,7 @@ namespace Plugin.Platform.Logger.Services
             sb.AppendLine("时间,分类,操作,详情,用户,控件名,控件类型");
             foreach (var log in logs)
             {
-                sb.AppendLine($"{log.Timestamp:yyyy-MM-dd HH:mm:ss.fff},{Escape(log.Category)}," +
+                sb.AppendLine($"{log.Timestamp.ToString(TimeFormat)},{Escape(log.Category)}," +
                              $"{Escape(log.Action)},{Escape(log.Detail)},{Escape(log.User)}," +
                              $"{Escape(log.ControlName)},{Escape(log.ControlType)}");
             }

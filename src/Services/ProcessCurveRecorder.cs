@@ -34,7 +34,7 @@ public sealed class ProcessCurveRecorder : IDisposable
     /// </summary>
     private int FlushEveryNSamples => Math.Max(1, FlushIntervalMs / SamplingIntervalMs);
 
-    private readonly IVariableService _variableService;
+    private readonly IVariableService? _variableService;
     private readonly ILogService _logger;
     private readonly DefaultLogSettingsService _settingsService;
     private readonly string _logDirectory;
@@ -47,7 +47,7 @@ public sealed class ProcessCurveRecorder : IDisposable
     private readonly FailureLogGate _samplingLogGate = new();
     private readonly List<IDisposable> _processSubscriptions = [];
     private System.Threading.Timer? _samplingTimer;
-    private System.IO.StreamWriter? _writer;
+    private StreamWriter? _writer;
     private string? _currentFilePath;
     private Guid _selectedExecutionId = Guid.Empty;
     private int _currentStepIndex = -1;
@@ -81,7 +81,7 @@ public sealed class ProcessCurveRecorder : IDisposable
         _settingsService = settingsService;
         // Kept as null when no variable service is supplied; ReadPv checks for this and then
         // writes empty PV fields.
-        _variableService = variableService!;
+        _variableService = variableService;
         _storageHealth = storageHealth;
         _eventBus = eventBus;
         _logDirectory = logStoragePathResolver.ResolveDirectory(LogStorageKind.ProcessCurve);
@@ -457,11 +457,11 @@ public sealed class ProcessCurveRecorder : IDisposable
     private void WriteEndFooter(bool success, string? errorMessage)
     {
         if (_writer is null) return;
-        var endTimeVal = DateTime.Now;
+        var endTime = DateTime.Now;
         // Measured from the reported start time, which may be earlier than when the file was
         // opened.
-        var duration = endTimeVal - _startTime;
-        _writer.WriteLine($"#End:EndTime={endTimeVal:O}");
+        var duration = endTime - _startTime;
+        _writer.WriteLine($"#End:EndTime={endTime:O}");
         _writer.WriteLine($"#End:Success={success}");
         _writer.WriteLine($"#End:TotalDurationSec={duration.TotalSeconds.ToString("F3", CultureInfo.InvariantCulture)}");
         _writer.WriteLine($"#End:SampleCount={_sampleCount}");
@@ -534,7 +534,7 @@ public sealed class ProcessCurveRecorder : IDisposable
         var deleted = 0;
 
         // 扫描所有月度子目录下的 CSV
-        var files = Directory.GetFiles(_logDirectory, "process_*.csv", SearchOption.AllDirectories);
+        var files = Directory.GetFiles(_logDirectory, $"{FilePrefix}*.csv", SearchOption.AllDirectories);
         foreach (var file in files)
         {
             var name = Path.GetFileNameWithoutExtension(file);

@@ -358,7 +358,7 @@ public sealed partial class ProcessLogHistoryViewModel : ObservableObject, IDisp
         var secondaryTextColor = GetThemeOxyColor("Brush.Text.Secondary", OxyColor.FromRgb(180, 180, 180));
         var gridColor = GetThemeOxyColor("Brush.Chart.Grid", OxyColor.FromRgb(64, 70, 84));
 
-        var model = new PlotModel
+        return new PlotModel
         {
             Background = OxyColors.Transparent,
             PlotAreaBorderColor = borderColor,
@@ -413,8 +413,6 @@ public sealed partial class ProcessLogHistoryViewModel : ObservableObject, IDisp
                 }
             }
         };
-
-        return model;
     }
 
     /// <summary>

@@ -61,7 +61,7 @@ public sealed partial class SystemLogViewModel : ObservableObject, IDisposable
         _languageSubscription?.Dispose();
     }
 
-    private Services.LogStoragePathResolver? _logStoragePathResolver;
+    private LogStoragePathResolver? _logStoragePathResolver;
     private IDisposable? _languageSubscription;
 
     private DateTime _fromDate = DateTime.Today;
